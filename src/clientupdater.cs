@@ -36,6 +36,7 @@ namespace ElneFen.SpeakyPro {
             Manifest manifest = serializer.Deserialize<Manifest>(json);
             if (manifest == null || manifest.files == null) { Log("Gecersiz manifest."); return; }
             foreach (ManifestFile item in manifest.files) UpdateFile(item);
+            Directory.CreateDirectory(Path.Combine(Root, "updates"));
             File.WriteAllText(Path.Combine(Root, "updates", "installed-version.txt"), (manifest.version ?? "0") + Environment.NewLine);
             Log("Guncelleme denetimi tamamlandi: " + (manifest.version ?? "bilinmiyor"));
         }
